@@ -115,7 +115,7 @@ namespace Misadex.eReg.Tests
             Assert.Equal( TimeSpan.FromMinutes( 465 ), summary[0].Duration );
             Assert.Equal( TimeSpan.FromMinutes( 15 ), summary[0].Pause );
             Assert.Equal( y, summary[0].CalDateTime );
-            Assert.Equal( y.AddHours( 9 ).AddSeconds( 1 ), summary[1].CheckedIn );
+            Assert.Equal( DateTime.MinValue, summary[1].CheckedIn );
             Assert.Equal( DateTime.MinValue, summary[1].CheckedOut );
         }
     }
