@@ -46,7 +46,7 @@ namespace Misadex.eReg.Example
 
         static void print( Employee employee )
         {
-            Console.WriteLine( "{0} ({1}), {2} in {3}", employee.FullName, employee.UserID, employee.Activity == 0 ? "checked out" : "checked in", employee.ActiveDepartment );
+            Console.WriteLine( "{0} ({1}): {2}, {3}", employee.FullName, employee.UserID, employee.Activity == 0 ? "checked out" : "checked in", employee.ActiveDepartment );
             for ( int i = 0; i < employee.Actions.Count; i++ )
                 Console.WriteLine( "  {0}. {1}", i + 1, employee.Actions[i] );
         }
