@@ -1,5 +1,4 @@
 using System;
-using Misadex.eReg;
 
 namespace Misadex.eReg.Example
 {

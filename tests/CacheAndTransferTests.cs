@@ -58,8 +58,7 @@ namespace Misadex.eReg.Tests
             Db.AddUser( 11, "GH", "Gus", "Holm", 30, 30 );
             Db.Main( "INSERT INTO EW$Sælger (Kode, Status) VALUES ('GH', 1)" );
             new RegAction( 7, 1, 1, "", null ).Execute( DateTime.Today.AddHours( 1 ), "busy" );
-            using ( var dc = new System.Data.Linq.DataContext( BIConn.DBConnectString ) )
-                dc.ExecuteCommand( "INSERT INTO Gennemsnit VALUES (7, 450.5, 30, {0}, 9010, 600, 20)", DateTime.Today );
+            Db.Warehouse( "INSERT INTO Gennemsnit VALUES (7, 450.5, 30, {0}, 9010, 600, 20)", DateTime.Today );
 
             var users = ERegCache.UserStateCache.OrderBy( u => u.UID ).ToList();
             Assert.Equal( new[] { 7, 11 }, users.Select( u => u.UID ) );

@@ -19,6 +19,11 @@ namespace Misadex.eReg.Tests
             using ( DataContext dc = new DataContext( Connection.DBConnectString ) ) return dc.ExecuteCommand( sql, values );
         }
 
+        public static int Warehouse( string sql, params object[] values )
+        {
+            using ( DataContext dc = new DataContext( BIConn.DBConnectString ) ) return dc.ExecuteCommand( sql, values );
+        }
+
         public static T[] Rows<T>( string connectString, string sql, params object[] values )
         {
             using ( DataContext dc = new DataContext( connectString ) ) return dc.ExecuteQuery<T>( sql, values ).ToArray();
@@ -34,8 +39,7 @@ namespace Misadex.eReg.Tests
             Main( @"TRUNCATE TABLE Misadex_Users; TRUNCATE TABLE Misadex_eReg_Departments; TRUNCATE TABLE Misadex_eReg_UserState;
 TRUNCATE TABLE Misadex_eReg_UserDept; TRUNCATE TABLE Misadex_eReg_UserStateLog; TRUNCATE TABLE Misadex_eReg_Absence;
 TRUNCATE TABLE EW$Sælger; TRUNCATE TABLE EW$Visitlog; TRUNCATE TABLE ErrorLog" );
-            using ( DataContext dc = new DataContext( BIConn.DBConnectString ) )
-                dc.ExecuteCommand( "TRUNCATE TABLE DimWorkArea; TRUNCATE TABLE DimEmployee; TRUNCATE TABLE FactRegTime; TRUNCATE TABLE Gennemsnit" );
+            Warehouse( "TRUNCATE TABLE DimWorkArea; TRUNCATE TABLE DimEmployee; TRUNCATE TABLE FactRegTime; TRUNCATE TABLE Gennemsnit" );
             Main( @"INSERT INTO Misadex_eReg_Departments (DeptID, Department, IsPause, SumTime, LockToLocalNet) VALUES
 (10, 'Sales', '0', '1', '0'), (20, 'Support', '0', '0', '1'), (30, 'Stock', '0', '0', '0'), (850, 'Pause', '1', '0', '0'), (920, 'External', '0', '0', '0')" );
             AddUser( 7, "AB", "Anna", "Berg", 10, 10, 20, 850 );
