@@ -168,15 +168,14 @@ WHERE	DeptID=@DeptID";
         }
 
         /// <summary>
-        /// Equality is by ID alone. A null or non-Department argument throws rather than returning
-        /// false.
+        /// Equality is by ID alone. A null or non-Department argument is not equal.
         /// </summary>
         public override bool Equals( object obj )
         {
             try
             {
-                Department dep = (Department)obj;
-                return ID == dep.ID;
+                Department dep = obj as Department;
+                return dep != null && ID == dep.ID;
             }
             catch
             {

@@ -11,8 +11,8 @@ namespace Misadex.eReg
 {
     /// <summary>
     /// Static caches that reload from the database on first access or after their lifetime has
-    /// passed. No member takes a lock, so concurrent readers can each trigger a reload and may see
-    /// a cache while it is being refilled.
+    /// passed. Each member holds its own lock while it checks, reloads and returns its cache, so
+    /// concurrent readers trigger one reload and wait for it to finish.
     /// </summary>
     public static class ERegCache
     {
@@ -98,65 +98,67 @@ namespace Misadex.eReg
         static readonly TimeSpan VacationDaysLifeTime = new TimeSpan(0,1,0,0);
         static DateTime _vacationDaysLastUpdated;
         static Dictionary<int, List<DateTime>> _vacationDaysCache;
+        static readonly object _vacationDaysLock = new object();
         public static Dictionary<int, List<DateTime>> VacationDays
         {
             get
             {
-                // The timestamp is set even when the load fails, so a failed load leaves an empty
-                // or partial cache until the hour passes.
-                if (_vacationDaysCache == null || _vacationDaysLastUpdated < DateTime.Now - VacationDaysLifeTime)
+                lock (_vacationDaysLock)
                 {
-                    // The new dictionary is assigned before it is filled, so a caller that reads
-                    // during a reload sees a partial result.
-                    _vacationDaysCache = new Dictionary<int, List<DateTime>>();
-                    using (var conn = new SqlConnection(Connection.DBConnectString))
-                    using (var command = new SqlCommand("EXEC [Misadex_eReg_GetVacationDays]", conn))
+                    // The timestamp is set even when the load fails, so a failed load leaves an empty
+                    // or partial cache until the hour passes.
+                    if (_vacationDaysCache == null || _vacationDaysLastUpdated < DateTime.Now - VacationDaysLifeTime)
                     {
-                        try
+                        _vacationDaysCache = new Dictionary<int, List<DateTime>>();
+                        using (var conn = new SqlConnection(Connection.DBConnectString))
+                        using (var command = new SqlCommand("EXEC [Misadex_eReg_GetVacationDays]", conn))
                         {
-                            // Groups consecutive rows by uid. This relies on the procedure
-                            // returning rows sorted by uid. If a uid reappears after another uid,
-                            // Add throws on the duplicate key, and that error is not a
-                            // SqlException, so it is not caught here.
-                            int prevUid = 0;
-                            List<DateTime> days = null;
-                            conn.Open();
-                            var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
-                            while (rdr.Read())
+                            try
                             {
-                                // The first row starts the first group. A null list therefore
-                                // means no row has been read yet.
-                                if (days == null)
+                                // Groups consecutive rows by uid. This relies on the procedure
+                                // returning rows sorted by uid. If a uid reappears after another uid,
+                                // Add throws on the duplicate key, and that error is not a
+                                // SqlException, so it is not caught here.
+                                int prevUid = 0;
+                                List<DateTime> days = null;
+                                conn.Open();
+                                var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                                while (rdr.Read())
                                 {
+                                    // The first row starts the first group. A null list therefore
+                                    // means no row has been read yet.
+                                    if (days == null)
+                                    {
+                                        prevUid = (int)rdr["uid"];
+                                        days = new List<DateTime>() { (DateTime)rdr["date"] };
+                                        continue;
+                                    }
+                                    if(prevUid == (int)rdr["uid"])
+                                    {
+                                        days.Add((DateTime)rdr["date"]);
+                                        continue;
+                                    }
+                                    // A new uid closes the previous group.
+                                    _vacationDaysCache.Add(prevUid, days);
                                     prevUid = (int)rdr["uid"];
-                                    days = new List<DateTime>() { (DateTime)rdr["date"] };
-                                    continue;
+                                    days = new List<DateTime>() { (DateTime)rdr["date"]};
                                 }
-                                if(prevUid == (int)rdr["uid"])
-                                {
-                                    days.Add((DateTime)rdr["date"]);
-                                    continue;
-                                }
-                                // A new uid closes the previous group.
-                                _vacationDaysCache.Add(prevUid, days);
-                                prevUid = (int)rdr["uid"];
-                                days = new List<DateTime>() { (DateTime)rdr["date"]};
+                                // Flushes the last group. An empty result leaves an empty dictionary,
+                                // not null.
+                                if (days != null)
+                                    _vacationDaysCache.Add(prevUid, days);
                             }
-                            // Flushes the last group. An empty result leaves an empty dictionary,
-                            // not null.
-                            if (days != null)
-                                _vacationDaysCache.Add(prevUid, days);
+                            catch (SqlException ex)
+                            {
+                                // On a database error the cache keeps whatever was added before the
+                                // failure.
+                                ErrorLog.Insert(ex);
+                            }
                         }
-                        catch (SqlException ex)
-                        {
-                            // On a database error the cache keeps whatever was added before the
-                            // failure.
-                            ErrorLog.Insert(ex);
-                        }
+                        _vacationDaysLastUpdated = DateTime.Now;
                     }
-                    _vacationDaysLastUpdated = DateTime.Now;
+                    return _vacationDaysCache;
                 }
-                return _vacationDaysCache;
             }
         }
 
@@ -167,35 +169,39 @@ namespace Misadex.eReg
         /// </summary>
         static readonly TimeSpan SickDaysCacheLifeTime = new TimeSpan(0, 0, 10, 0);
         static Dictionary<int, int> _sickDaysCache;
+        static readonly object _sickDaysLock = new object();
         public static Dictionary<int, int> SickDays
         {
             get
             {
-                if(_sickDaysCache == null || _sickDaysLastUpdated < DateTime.Now - SickDaysCacheLifeTime)
+                lock (_sickDaysLock)
                 {
-                    _sickDaysCache = new Dictionary<int, int>();
-                    using (var conn = new SqlConnection(Connection.DBConnectString))
-                    using (var command = new SqlCommand("EXEC Misadex_eReg_GetSickDays", conn))
+                    if(_sickDaysCache == null || _sickDaysLastUpdated < DateTime.Now - SickDaysCacheLifeTime)
                     {
-                        try
+                        _sickDaysCache = new Dictionary<int, int>();
+                        using (var conn = new SqlConnection(Connection.DBConnectString))
+                        using (var command = new SqlCommand("EXEC Misadex_eReg_GetSickDays", conn))
                         {
-                            conn.Open();
-                            var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
-                            while(rdr.Read())
+                            try
                             {
-                                // A duplicate uid in the result makes Add throw an exception that
-                                // is not caught here.
-                                _sickDaysCache.Add((int)rdr["uid"], (int)rdr["days"]);
+                                conn.Open();
+                                var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                                while(rdr.Read())
+                                {
+                                    // A duplicate uid in the result makes Add throw an exception that
+                                    // is not caught here.
+                                    _sickDaysCache.Add((int)rdr["uid"], (int)rdr["days"]);
+                                }
+                            }
+                            catch(SqlException ex)
+                            {
+                                ErrorLog.Insert(ex);
                             }
                         }
-                        catch(SqlException ex)
-                        {
-                            ErrorLog.Insert(ex);
-                        }
+                        _sickDaysLastUpdated = DateTime.Now;
                     }
-                    _sickDaysLastUpdated = DateTime.Now;
+                    return _sickDaysCache;
                 }
-                return _sickDaysCache;
             }
         }
 
@@ -206,37 +212,41 @@ namespace Misadex.eReg
         static readonly TimeSpan DeptTimeSumCacheLifeTime = new TimeSpan(0, 0, 1, 0);
         static DateTime _deptTimeSumCacheLastUpdated;
         static Dictionary<int, int> _deptTimeSumCache;
+        static readonly object _deptTimeSumCacheLock = new object();
         public static Dictionary<int,int> DeptTimeSumCache
         {
             get
             {
-                if (_deptTimeSumCache == null || _deptTimeSumCacheLastUpdated < DateTime.Now - DeptTimeSumCacheLifeTime)
+                lock (_deptTimeSumCacheLock)
                 {
-                    _deptTimeSumCache = new Dictionary<int, int>();
-                    using (var conn = new SqlConnection(Connection.DBConnectString))
-                    using (var command = new SqlCommand("Misadex_eReg_GetDepartmentSum", conn))
+                    if (_deptTimeSumCache == null || _deptTimeSumCacheLastUpdated < DateTime.Now - DeptTimeSumCacheLifeTime)
                     {
-                        command.CommandType = System.Data.CommandType.StoredProcedure;
-                        try
+                        _deptTimeSumCache = new Dictionary<int, int>();
+                        using (var conn = new SqlConnection(Connection.DBConnectString))
+                        using (var command = new SqlCommand("Misadex_eReg_GetDepartmentSum", conn))
                         {
-                            conn.Open();
-                            var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
-                            while (rdr.Read())
+                            command.CommandType = System.Data.CommandType.StoredProcedure;
+                            try
                             {
-                                // Rows with a null department id are skipped. Column 1 is cast to
-                                // int without a null check.
-                                if (rdr[0] != DBNull.Value) //Does the row return a null value if regtime hasn't been updated. Yes, this happens
-                                    _deptTimeSumCache.Add((int)rdr[0],(int)rdr[1]);
+                                conn.Open();
+                                var rdr = command.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                                while (rdr.Read())
+                                {
+                                    // Rows with a null department id are skipped. Column 1 is cast to
+                                    // int without a null check.
+                                    if (rdr[0] != DBNull.Value) //Does the row return a null value if regtime hasn't been updated. Yes, this happens
+                                        _deptTimeSumCache.Add((int)rdr[0],(int)rdr[1]);
+                                }
+                            }
+                            catch (SqlException ex)
+                            {
+                                ErrorLog.Insert(ex);
                             }
                         }
-                        catch (SqlException ex)
-                        {
-                            ErrorLog.Insert(ex);
-                        }
+                        _deptTimeSumCacheLastUpdated = DateTime.Now;
                     }
-                    _deptTimeSumCacheLastUpdated = DateTime.Now;
+                    return _deptTimeSumCache;
                 }
-                return _deptTimeSumCache;
             }
         }
 
@@ -246,30 +256,34 @@ namespace Misadex.eReg
         static readonly TimeSpan DepartmentCacheLifeTime = new TimeSpan(0, 0, 10, 0);
         static DateTime _departmentCacheLastUpdated;
         static List<DepartmentRow> _departmentCache;
+        static readonly object _departmentCacheLock = new object();
         public static List<DepartmentRow> DepartmentCache
         {
             get
             {
-                if (_departmentCache == null || _departmentCacheLastUpdated < DateTime.Now - DepartmentCacheLifeTime)
+                lock (_departmentCacheLock)
                 {
-                    _departmentCache = new List<DepartmentRow>();
-                    using (var data = new EWDataContext())
+                    if (_departmentCache == null || _departmentCacheLastUpdated < DateTime.Now - DepartmentCacheLifeTime)
                     {
-                        try
+                        _departmentCache = new List<DepartmentRow>();
+                        using (var data = new EWDataContext())
                         {
-                            // ExecuteQuery maps result columns to DepartmentRow properties by
-                            // name. Any exception is logged, and the cache is left as an empty
-                            // list.
-                            _departmentCache = data.ExecuteQuery<DepartmentRow>("SELECT * FROM Misadex_eReg_Departments").ToList();
+                            try
+                            {
+                                // ExecuteQuery maps result columns to DepartmentRow properties by
+                                // name. Any exception is logged, and the cache is left as an empty
+                                // list.
+                                _departmentCache = data.ExecuteQuery<DepartmentRow>("SELECT * FROM Misadex_eReg_Departments").ToList();
+                            }
+                            catch (Exception ex)
+                            {
+                                ErrorLog.Insert(ex);
+                            }
                         }
-                        catch (Exception ex)
-                        {
-                            ErrorLog.Insert(ex);
-                        }
+                        _departmentCacheLastUpdated = DateTime.Now;
                     }
-                    _departmentCacheLastUpdated = DateTime.Now;
+                    return _departmentCache;
                 }
-                return _departmentCache;
             }
         }
 
@@ -281,69 +295,80 @@ namespace Misadex.eReg
         static readonly TimeSpan UserStateCacheLifeTime = new TimeSpan(0, 0, 0, 20);
         static DateTime _userStateCacheLastUpdated;
         static List<UserState> _userStateCache;
+        static readonly object _userStateCacheLock = new object();
         public static List<UserState> UserStateCache
         {
             get
             {
-                if (_userStateCache == null || _userStateCacheLastUpdated < DateTime.Now - UserStateCacheLifeTime)
+                lock (_userStateCacheLock)
                 {
-                    _userStateCache =  new  List<UserState>();
-                    using (var data = new EWDataContext())
+                    if (_userStateCache == null || _userStateCacheLastUpdated < DateTime.Now - UserStateCacheLifeTime)
                     {
-                        try
+                        _userStateCache =  new  List<UserState>();
+                        using (var data = new EWDataContext())
                         {
-                            // Null login and logout times become 1753-01-01, the earliest SQL
-                            // datetime, because UserState has non-nullable DateTime properties.
-                            // Only users with a non-empty last name and an active status row on
-                            // the joined table are returned.
-                            _userStateCache = data.ExecuteQuery<UserState>(
-                            @"
-declare @defdate datetime
-set @defdate = cast('1753-01-01' as datetime)
-SELECT NickName, UserID, isnull(LoggedIn,@defdate) LoggedIn, isnull(LoggedOut,@defdate) LoggedOut, ISNULL(PhoneState,'') PhoneState, DeptID, s.[UID], s.StatusText, u.FirstName
-FROM Misadex_Users u 
-INNER JOIN Misadex_eReg_userstate s ON u.UID = s.UID 
-INNER JOIN EW$Sælger ss ON ss.Kode = u.UserID
-WHERE LEN(LastName)>0
-AND ss.Status = 1
-").ToList();
-                        }
-                        catch (Exception ex)
-                        {
-                            ErrorLog.Insert(ex);
-                        }
-                    }
-
-                    // This second load runs outside any try block. A connection or query failure
-                    // here propagates to the caller, and the refresh timestamp is left unchanged,
-                    // so the next read reloads again.
-                    using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["Lanmenex_bi"].ConnectionString))
-                    {
-                        conn.Open();
-                        var cmd = conn.CreateCommand();
-                        cmd.CommandText = "SELECT [UID],[MinutesAveragePaid],[MinutesAverageUnpaid],[CalculationDateReference],[MinutesTotalPaid],[MinutesTotalUnpaid],[NumWorkdays] FROM [dbo].[Gennemsnit]";
-                        cmd.CommandType = System.Data.CommandType.Text;
-
-                        // Keyed by UID. A duplicate UID in the warehouse table makes Add throw.
-                        var avg = new Dictionary<int, AverageWorkTimeDbRow>();  
-                        using (SqlDataReader rdr = cmd.ExecuteReader())
-                        {
-                            while(rdr.Read())
+                            try
                             {
-                                avg.Add(rdr.GetInt32(0), new AverageWorkTimeDbRow(rdr));
+                                // Null login and logout times become 1753-01-01, the earliest SQL
+                                // datetime, because UserState has non-nullable DateTime properties.
+                                // Only users with a non-empty last name and an active status row on
+                                // the joined table are returned.
+                                _userStateCache = data.ExecuteQuery<UserState>(
+                                @"
+    declare @defdate datetime
+    set @defdate = cast('1753-01-01' as datetime)
+    SELECT NickName, UserID, isnull(LoggedIn,@defdate) LoggedIn, isnull(LoggedOut,@defdate) LoggedOut, ISNULL(PhoneState,'') PhoneState, DeptID, s.[UID], s.StatusText, u.FirstName
+    FROM Misadex_Users u 
+    INNER JOIN Misadex_eReg_userstate s ON u.UID = s.UID 
+    INNER JOIN EW$Sælger ss ON ss.Kode = u.UserID
+    WHERE LEN(LastName)>0
+    AND ss.Status = 1
+    ").ToList();
+                            }
+                            catch (Exception ex)
+                            {
+                                ErrorLog.Insert(ex);
                             }
                         }
 
-                        // Users without a warehouse row keep a null AverageWorkTime17Weeks.
-                        _userStateCache.ForEach(user=> {
-                            if (avg.ContainsKey(user.UID))
-                                user.AverageWorkTime17Weeks = new AverageWorkTimeRow(avg[user.UID]);
-                        });
-                    }
+                        // A warehouse failure in this second load is logged; the staff rows keep a
+                        // null AverageWorkTime17Weeks, and the refresh timestamp is set as after the
+                        // first load.
+                        using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["Lanmenex_bi"].ConnectionString))
+                        {
+                            try
+                            {
+                                conn.Open();
+                                var cmd = conn.CreateCommand();
+                                cmd.CommandText = "SELECT [UID],[MinutesAveragePaid],[MinutesAverageUnpaid],[CalculationDateReference],[MinutesTotalPaid],[MinutesTotalUnpaid],[NumWorkdays] FROM [dbo].[Gennemsnit]";
+                                cmd.CommandType = System.Data.CommandType.Text;
 
-                    _userStateCacheLastUpdated = DateTime.Now;
+                                // Keyed by UID. A duplicate UID in the warehouse table makes Add throw.
+                                var avg = new Dictionary<int, AverageWorkTimeDbRow>();  
+                                using (SqlDataReader rdr = cmd.ExecuteReader())
+                                {
+                                    while(rdr.Read())
+                                    {
+                                        avg.Add(rdr.GetInt32(0), new AverageWorkTimeDbRow(rdr));
+                                    }
+                                }
+
+                                // Users without a warehouse row keep a null AverageWorkTime17Weeks.
+                                _userStateCache.ForEach(user=> {
+                                    if (avg.ContainsKey(user.UID))
+                                        user.AverageWorkTime17Weeks = new AverageWorkTimeRow(avg[user.UID]);
+                                });
+                            }
+                            catch (SqlException ex)
+                            {
+                                ErrorLog.Insert(ex);
+                            }
+                        }
+
+                        _userStateCacheLastUpdated = DateTime.Now;
+                    }
+                    return _userStateCache;
                 }
-                return _userStateCache;
             }
         }
     }

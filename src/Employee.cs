@@ -120,7 +120,7 @@ namespace Misadex.eReg
                             isUser = true;
                         }
                     }
-                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); }
+                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); throw; }
                 }
             }
             // Returns true only if the user exists and also has a current state row with a
@@ -154,7 +154,7 @@ namespace Misadex.eReg
                             isActiveDept = true;
                         }
                     }
-                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); }
+                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); throw; }
                 }
             }
             _Departments = new List<Department>();
@@ -179,7 +179,7 @@ WHERE	UID=@UID ORDER BY u.DeptID";
                             _Departments.Add( new Department(DeptID) );
                         }
                     }
-                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); }
+                    catch ( SqlException ex ) { ErrorLog.Insert( ex ); throw; }
                 }
             }
             _Actions = new List<RegAction>();
@@ -201,8 +201,8 @@ WHERE	UID=@UID ORDER BY u.DeptID";
                 _Actions.Add( new RegAction( UID, 2, 0, "Check out", null ) );
                 foreach ( Department dept in Departments )
                 {
-                    // Uses Department.Equals, which compares by ID; ActiveDepartment may be null
-                    // if the state query failed.
+                    // Uses Department.Equals, which compares by ID; a failed state query has
+                    // already thrown.
                     if ( dept.Equals( ActiveDepartment ) ) continue;
                     _Actions.Add( new RegAction( UID, 101, dept.ID, "Switch to " + dept.Description, null ) );
                 }

@@ -87,8 +87,8 @@ VALUES (@UID, @RegAction, @RegValue, @RegTime, @StatusText)";
         {
             try
             {
-                RegAction act = (RegAction)obj;
-                return this.Ident.Equals( act.Ident );
+                RegAction act = obj as RegAction;
+                return act != null && this.Ident.Equals( act.Ident );
             }
             catch
             {

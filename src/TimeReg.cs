@@ -367,6 +367,7 @@ VALUES (@employeeId, @workAreaId, @timeBeginId, @timeEndId, @dateId, @regMinutes
                 catch (SqlException ex)
                 {
                     ErrorLog.Insert(ex);
+                    throw;
                 }
             }
         }

@@ -100,9 +100,10 @@ namespace Misadex.eReg
                 }
                 catch (SqlException exc)
                 {
-                    // On a SQL error the log may be partial, and the rows that were read are still
-                    // processed and then marked as transferred.
+                    // On a SQL error the log may be partial, so the run stops before anything of
+                    // this user is staged or marked as transferred.
                     ErrorLog.Insert(exc);
+                    throw;
                 }
             }
             return gloq;

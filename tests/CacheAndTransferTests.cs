@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Misadex.DataConn;
 using Xunit;
 
@@ -35,6 +37,7 @@ namespace Misadex.eReg.Tests
             DateTime day = DateTime.Today.AddDays( 10 );
             foreach ( var absence in new[] { Tuple.Create( 8, 0, '0' ), Tuple.Create( 7, 0, '0' ), Tuple.Create( 7, 1, '0' ), Tuple.Create( 7, -3, '1' ), Tuple.Create( 7, -2, '1' ) } )
                 Db.Main( "INSERT INTO Misadex_eReg_Absence (UID, AbsenceDate, IsSick) VALUES ({0}, {1}, {2})", absence.Item1, day.AddDays( absence.Item2 ), absence.Item3.ToString() );
+            Assert.All( Enumerable.Range( 0, 8 ).Select( i => Task.Run( () => ERegCache.VacationDays ) ).ToArray(), t => Assert.Equal( 2, t.Result.Count ) );
             Assert.Equal( new[] { day, day.AddDays( 1 ) }, ERegCache.VacationDays[7] );
             Assert.Equal( new[] { day }, ERegCache.VacationDays[8] );
             Assert.Equal( 2, ERegCache.VacationDays.Count );
@@ -69,24 +72,40 @@ namespace Misadex.eReg.Tests
             Assert.Equal( new TimeSpan( 7, 30, 30 ), users[0].AverageWorkTime17Weeks.AverageWorkTime );
             Assert.Equal( 20, users[0].AverageWorkTime17Weeks.NumWorkdaysInPeriod );
             Assert.Null( users[1].AverageWorkTime17Weeks );
+
+            // An unreadable warehouse leaves the averages out, not the staff.
+            typeof( ERegCache ).GetField( "_userStateCacheLastUpdated", BindingFlags.Static | BindingFlags.NonPublic ).SetValue( null, DateTime.MinValue );
+            Db.Warehouse( "ALTER TABLE Gennemsnit RENAME TO Gennemsnit_Away" );
+            try { Assert.Equal( new int?[] { null, null }, ERegCache.UserStateCache.OrderBy( u => u.UID ).Select( u => u.AverageWorkTime17Weeks?.NumWorkdaysInPeriod ) ); }
+            finally { Db.Warehouse( "ALTER TABLE Gennemsnit_Away RENAME TO Gennemsnit" ); }
         }
 
         // Yesterday: Anna works 8-10 in Sales, pauses 10-10:15, works on to 16, then checks out
         // and changes department while checked out; Carl checks in to the pause at 9 and stays.
         static void logAndTransferYesterday()
         {
+            logYesterday();
+            new TimeRegFiller().Execute( DateTime.Today.AddDays( -1 ) );
+        }
+
+        static void logYesterday()
+        {
             DateTime y = DateTime.Today.AddDays( -1 );
             foreach ( var reg in new[] { Tuple.Create( 7, 1, 1, "08:00" ), Tuple.Create( 7, 101, 10, "08:00:01" ), Tuple.Create( 7, 101, 850, "10:00" ), Tuple.Create( 7, 101, 10, "10:15" ),
                 Tuple.Create( 7, 2, 0, "16:00" ), Tuple.Create( 7, 2, 0, "16:30" ), Tuple.Create( 7, 101, 30, "16:45" ), Tuple.Create( 8, 1, 1, "09:00" ), Tuple.Create( 8, 101, 850, "09:00:01" ) } )
                 new RegAction( reg.Item1, reg.Item2, reg.Item3, "", null ).Execute( y + TimeSpan.Parse( reg.Item4 ) );
-            new TimeRegFiller().Execute( y );
         }
 
         [Fact]
         public void TimeRegFillerStagesAFinishedDay()
         {
             new RegAction( 7, 1, 1, "", null ).Execute( DateTime.Now );
-            logAndTransferYesterday();
+            logYesterday();
+            // A log that cannot be read stops the run and leaves the day to be staged again.
+            Db.Main( "REVOKE SELECT ON Misadex_eReg_UserStateLog FROM CURRENT_USER; GRANT SELECT (UID, RegAction, RegTime, Transferred) ON Misadex_eReg_UserStateLog TO CURRENT_USER" );
+            try { Assert.ThrowsAny<Exception>( () => new TimeRegFiller().Execute( DateTime.Today.AddDays( -1 ) ) ); }
+            finally { Db.Main( "GRANT SELECT ON Misadex_eReg_UserStateLog TO CURRENT_USER" ); }
+            new TimeRegFiller().Execute( DateTime.Today.AddDays( -1 ) );
             string facts = "SELECT e.UID, w.DeptID, f.RegTimeEndID, f.Minutes, f.RegOK FROM FactRegTime f JOIN DimEmployee e ON e.EmployeeID = f.RegEmployeeID JOIN DimWorkArea w ON w.WorkAreaID = f.RegWorkAreaID ORDER BY e.UID, f.RegTimeBeginID";
             FactRow[] rows = Db.Rows<FactRow>( BIConn.DBConnectString, facts );
             Assert.Equal( new[] { "7 10 120 1", "7 850 15 1", "7 10 345 1", "8 850 -1 0" }, rows.Select( r => r.UID + " " + r.DeptID + " " + r.Minutes + " " + r.RegOK ) );

@@ -46,6 +46,7 @@ namespace Misadex.eReg.Tests
             Assert.Equal( new[] { "Check in Sales; Sales", "Check in Support; Support", "Check in Pause; Pause" }, e.Actions.Select( a => a.ToString() ) );
             Assert.All( e.Actions, a => Assert.Equal( 1, a.ID ) );
             Assert.Equal( new[] { 10, 20, 850 }, e.Actions.Select( a => a.NextAction.ID == 101 ? a.NextAction.Value : -1 ) );
+            Assert.False( e.Actions[0].Equals( null ) || e.Actions[0].Equals( e.ActiveDepartment ) || e.ActiveDepartment.Equals( null ) );
 
             Db.Main( "UPDATE Misadex_eReg_UserState SET Activity = 1, DeptID = 20 WHERE UID = 7" );
             e = Db.Find( "AB" );
