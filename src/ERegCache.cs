@@ -315,15 +315,15 @@ namespace Misadex.eReg
                                 // the joined table are returned.
                                 _userStateCache = data.ExecuteQuery<UserState>(
                                 @"
-    declare @defdate datetime
-    set @defdate = cast('1753-01-01' as datetime)
-    SELECT NickName, UserID, isnull(LoggedIn,@defdate) LoggedIn, isnull(LoggedOut,@defdate) LoggedOut, ISNULL(PhoneState,'') PhoneState, DeptID, s.[UID], s.StatusText, u.FirstName
-    FROM Misadex_Users u 
-    INNER JOIN Misadex_eReg_userstate s ON u.UID = s.UID 
-    INNER JOIN EW$Sælger ss ON ss.Kode = u.UserID
-    WHERE LEN(LastName)>0
-    AND ss.Status = 1
-    ").ToList();
+declare @defdate datetime
+set @defdate = cast('1753-01-01' as datetime)
+SELECT NickName, UserID, isnull(LoggedIn,@defdate) LoggedIn, isnull(LoggedOut,@defdate) LoggedOut, ISNULL(PhoneState,'') PhoneState, DeptID, s.[UID], s.StatusText, u.FirstName
+FROM Misadex_Users u 
+INNER JOIN Misadex_eReg_userstate s ON u.UID = s.UID 
+INNER JOIN EW$Sælger ss ON ss.Kode = u.UserID
+WHERE LEN(LastName)>0
+AND ss.Status = 1
+").ToList();
                             }
                             catch (Exception ex)
                             {
