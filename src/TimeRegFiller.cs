@@ -36,7 +36,7 @@ namespace Misadex.eReg
                 where dbo.Misadex_DateOfDateTime(regtime)=dbo.Misadex_DateOfDateTime(@Date)
                 order by uid
                 ";
-            Queue<int> gloq = new Queue<int>();
+            Queue<int> logonq = new Queue<int>();
             using (SqlConnection conn = new SqlConnection(Misadex.DataConn.Connection.DBConnectString))
             using (SqlCommand comm = new SqlCommand(SelectQuery, conn))
             {
@@ -48,7 +48,7 @@ namespace Misadex.eReg
                     SqlDataReader myReader = comm.ExecuteReader();
                     while (myReader.Read())
                     {
-                        gloq.Enqueue((int)myReader["UID"]);
+                        logonq.Enqueue((int)myReader["UID"]);
                     }
                 }
                 catch (SqlException exc)
@@ -59,7 +59,7 @@ namespace Misadex.eReg
                 }
             }
 
-            return gloq;
+            return logonq;
         }
 
         private Queue<StateLogEntry> _LogForUser(int UID)
@@ -77,7 +77,7 @@ namespace Misadex.eReg
                 And Transferred=0
                 Order By RegTime
                 ";
-            Queue<StateLogEntry> gloq = new Queue<StateLogEntry>();
+            Queue<StateLogEntry> loggq = new Queue<StateLogEntry>();
             using (SqlConnection conn = new SqlConnection(Misadex.DataConn.Connection.DBConnectString))
             using (SqlCommand comm = new SqlCommand(SelectQuery, conn))
             {
@@ -95,7 +95,7 @@ namespace Misadex.eReg
                             (int)myReader["RegAction"],
                             (int)myReader["RegValue"],
                             (DateTime)myReader["RegTime"]);
-                        gloq.Enqueue(toAdd);
+                        loggq.Enqueue(toAdd);
                     }
                 }
                 catch (SqlException exc)
@@ -106,7 +106,7 @@ namespace Misadex.eReg
                     throw;
                 }
             }
-            return gloq;
+            return loggq;
         }
 
         private void _Transferred(int UID)
@@ -143,7 +143,7 @@ namespace Misadex.eReg
         /// </summary>
         public void Execute(DateTime Day)
         {
-            bool inCheckiln;
+            bool isCheckedIn;
             DateTime timereg;
 
             // The helper queries read RegDate, so it must be set before they are called.
@@ -152,37 +152,36 @@ namespace Misadex.eReg
             Queue<int> logonq = _GetActiveUsers();
             while (logonq.Count > 0)
             {
-                int UserID = logonq.Dequeue();
+                int UID = logonq.Dequeue();
                 // Error is a bit set, so several faults in one day combine. For example, 2 | 4
                 // gives 6.
                 int Error = 0;
                 TimeReg nyTimeReg = null;
-                inCheckiln = false;
+                isCheckedIn = false;
                 // If the user never checks in, timereg keeps the run date.
                 timereg = RegDate;
-                Queue<StateLogEntry> loggq = _LogForUser(UserID);
+                Queue<StateLogEntry> loggq = _LogForUser(UID);
                 bool isFirstReg=false;
 
                 while (loggq.Count > 0)
                 {
                     StateLogEntry loggentry = loggq.Dequeue();
-                    int soeg = loggentry.RegAction;
-                    switch (soeg)
+                    switch (loggentry.RegAction)
                     {
                         case 1: //Check in
                             // A repeated check-in sets error bit 32 but still moves timereg and
                             // restarts isFirstReg. Any entry that is already open stays open and
                             // carries on.
-                            if (inCheckiln)// Du er altså allerede Checked in
+                            if (isCheckedIn)// Du er altså allerede Checked in
                             {
                                 Error |= 32;
                             }
                             timereg = loggentry.RegTime;
                             isFirstReg = true;
-                            inCheckiln = true;
+                            isCheckedIn = true;
                             break;
                         case 2: //Check ud
-                            if (!inCheckiln)// Du er ikke Checked ind
+                            if (!isCheckedIn)// Du er ikke Checked ind
                             {
                                 Error |= 2;
                             }
@@ -197,7 +196,7 @@ namespace Misadex.eReg
                                 }
 
                             {
-                                inCheckiln = false;
+                                isCheckedIn = false;
                             }
                             break;
                         // Any other action is treated as a department change. It closes the open
@@ -206,7 +205,7 @@ namespace Misadex.eReg
                         default:
                             // A department change while checked out sets error bit 8 and opens no
                             // entry.
-                            if (!inCheckiln)// Du er ikke Checked ind
+                            if (!isCheckedIn)// Du er ikke Checked ind
                             {
                                 Error |= 8;
                             }
@@ -230,7 +229,7 @@ namespace Misadex.eReg
                                 nyTimeReg.IsFirstReg = isFirstReg;
                                 nyTimeReg.IsLastReg = false;
                                 nyTimeReg.TimeBegin = loggentry.RegTime;
-                                nyTimeReg.UID = UserID;
+                                nyTimeReg.UID = UID;
                                 nyTimeReg.DeptId = loggentry.RegValue;
                                 nyTimeReg.Date = RegDate;
                             }
@@ -240,7 +239,7 @@ namespace Misadex.eReg
                     }
                 }
                 // Error bit 4 means the day ended while the user was still checked in.
-                if (inCheckiln)// Du er stadig Checked ind
+                if (isCheckedIn)// Du er stadig Checked ind
                 {
                     Error |= 4;
                     // The forced logout happens only for a user still checked in whose open entry
@@ -249,7 +248,7 @@ namespace Misadex.eReg
                     if (nyTimeReg != null && nyTimeReg.DeptId == 850)
                     {
                         Employee employee = new Employee();
-                        employee.Find(UserID.ToString(CultureInfo.InvariantCulture));
+                        employee.Find(UID.ToString(CultureInfo.InvariantCulture));
                         employee.ForcedLogout(timereg.AddSeconds(1));
                     }
                 }
@@ -267,7 +266,7 @@ namespace Misadex.eReg
 // This runs after staging, and even when Error has bits set, so events with sequence errors are
 // still marked as processed. Because _LogForUser only reads Transferred=0 rows, a second run for
 // the same day stages nothing again for this user.
-_Transferred(UserID);
+_Transferred(UID);
             }
         }
     }
