@@ -138,7 +138,7 @@ WHERE	DeptID=@DeptID";
                     var subNetIp = new BitArray( subnetAddress.GetAddressBytes().Reverse().ToArray() );
                     var ip = new BitArray( ipAddress.GetAddressBytes().Reverse().ToArray() );
         
-                    var lenght = ip.Length;
+                    var length = ip.Length;
                     if ( subNetIp.Length != ip.Length )
                     {
                         throw new ArgumentException( "Length of IP Address and Subnet Mask do not match." );
@@ -146,7 +146,7 @@ WHERE	DeptID=@DeptID";
 
                     // A prefix over 128 drives the index below zero and throws; that exception is
                     // caught and treated as a denial by IsAllowedForNetwork.
-                    for ( var i = lenght - 1; i >= lenght - prefixLength; i-- )
+                    for ( var i = length - 1; i >= length - prefixLength; i-- )
                     {
                         if ( ip[i] != subNetIp[i] )
                         {
