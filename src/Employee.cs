@@ -285,8 +285,8 @@ WHERE	UID=@UID ORDER BY u.DeptID";
                     int unvisitedCounter = 0;
                     foreach ( var item in Reg )
                     {
-                        var Count = from x in dc.Visitlogs where x.Dato == item.Key && x.Afs == UserID select x;
-                        if ( Count.Count<Visitlog>() == 0 ) ++unvisitedCounter;
+                        var visits = from x in dc.Visitlogs where x.Dato == item.Key && x.Afs == UserID select x;
+                        if ( visits.Count() == 0 ) ++unvisitedCounter;
                         // The break comes after the count, so exactly five days are checked at
                         // most.
                         if ( --limitCounter == 0 ) break;
