@@ -73,7 +73,7 @@ VALUES (@UID, @RegAction, @RegValue, @RegTime, @StatusText)";
         public override string ToString()
         {
             // Chained descriptions are joined with "; " so the whole chain reads as one line.
-            return NextAction == null ? Description : Description + "; " + NextAction?.ToString();
+            return NextAction == null ? Description : Description + "; " + NextAction.ToString();
         }
         /// <summary>
         /// Hashing by ID is consistent with Equals, since equal Idents mean the same instance data,
