@@ -42,12 +42,12 @@ namespace Misadex.eReg
                     esTemp.FullName = item.FullName;
                     // Missing values become DateTime.MinValue or a zero TimeSpan, so callers must
                     // treat those as "not recorded".
-                    esTemp.CheckedIn = (item.Komme != null) ? item.Komme.Value : System.DateTime.MinValue;
-                    esTemp.CheckedOut = (item.Gaa != null) ? item.Gaa.Value : System.DateTime.MinValue;
+                    esTemp.CheckedIn = (item.Komme != null) ? item.Komme.Value : DateTime.MinValue;
+                    esTemp.CheckedOut = (item.Gaa != null) ? item.Gaa.Value : DateTime.MinValue;
                     // Paid and pause values are whole minutes. For example, 450 becomes 7:30:00.
                     esTemp.Duration = (item.Lønnet != null) ? new TimeSpan(0, item.Lønnet.Value, 0) : new TimeSpan(0, 0, 0);
                     esTemp.Pause = (item.Pause != null) ? new TimeSpan(0, item.Pause.Value, 0) : new TimeSpan(0, 0, 0);
-                    esTemp.CalDateTime = (item.CalDateTime != null) ? item.CalDateTime.Value : System.DateTime.MinValue;
+                    esTemp.CalDateTime = (item.CalDateTime != null) ? item.CalDateTime.Value : DateTime.MinValue;
 
                     SummaryDataPerEmployee.Add(esTemp);
                 }
